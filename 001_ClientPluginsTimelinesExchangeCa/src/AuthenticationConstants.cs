@@ -1,0 +1,16 @@
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public static class AuthenticationConstants
+{
+	public const string ClientId = "00000000-0000-0000-0000-000000000000";
+	public const string ReplyUri = "http://localhost";
+	/// <summary>
+	/// offline_access is what lets MSAL obtain a refresh token, which silent renewal depends on.
+	/// </summary>
+	public static string[] GraphScopes = new string[]
+	{
+		"User.Read",
+		"Calendars.ReadWrite",
+		"offline_access"
+	};
+}

@@ -1,0 +1,10 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard {
+	public partial class AddGoogleCalendarTimelineView : ViewControl {
+		public AddGoogleCalendarTimelineView() {
+			// Loads the XAML layout; the bindings resolve against the DataContext assigned later.
+			InitializeComponent();
+		}
+	}
+}
