@@ -22,12 +22,12 @@ using var host = PluginHost.Start(settings);
 switch (positional[0])
 {
     case "document" when positional.Length >= 3:
-        Document(positional[1], positional[2]);
+        Document(positional[1], positional[2], 1);
         // Further windows, one a line (process name, a tab, window title), as the host asks again and again.
-        while (Console.IsInputRedirected && Console.ReadLine() is { } line)
+        for (var next = 2; Console.IsInputRedirected && Console.ReadLine() is { } line; next++)
         {
             var window = line.Split('\t', 2);
-            if (window.Length == 2) Document(window[0], window[1]);
+            if (window.Length == 2) Document(window[0], window[1], next);
         }
         return 0;
     default:
@@ -35,7 +35,7 @@ switch (positional[0])
         return 2;
 }
 
-void Document(string processName, string windowTitle)
+void Document(string processName, string windowTitle, nint window)
 {
     var application = new ApplicationInfo
     {
@@ -43,7 +43,7 @@ void Document(string processName, string windowTitle)
         WindowTitle = windowTitle,
         ProcessId = int.TryParse(Setting("ProcessId"), out var id) ? id : Environment.ProcessId,
         ProductMajorPart = int.TryParse(Setting("ProductMajorPart"), out var major) ? major : null,
-        WindowHandle = nint.TryParse(Setting("WindowHandle"), out var handle) ? handle : 1
+        WindowHandle = nint.TryParse(Setting("WindowHandle"), out var handle) ? handle : window
     };
     Console.WriteLine($"{processName}\t{windowTitle}");
     foreach (var retreiver in host.DocumentRetreivers)
