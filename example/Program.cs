@@ -2,7 +2,9 @@
 // the one job that its command line names and prints the result.
 using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using UIAComWrapper;
 
 var positional = args.Where(a => !a.Contains('=')).ToArray();
 var named = args.Where(a => a.Contains('=')).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1], StringComparer.OrdinalIgnoreCase);
@@ -45,9 +47,15 @@ void Document(string processName, string windowTitle, nint window)
         ProductMajorPart = int.TryParse(Setting("ProductMajorPart"), out var major) ? major : null,
         WindowHandle = nint.TryParse(Setting("WindowHandle"), out var handle) ? handle : window
     };
+    // The window's automation tree, for the retrievers that read it.
+    if (Setting("AutomationTree") is { } tree)
+        AutomationElement.SetWindow(application.WindowHandle, AutomationElement.Parse(File.ReadAllText(tree)));
     Console.WriteLine($"{processName}\t{windowTitle}");
     foreach (var retreiver in host.DocumentRetreivers)
         Console.WriteLine($"  {retreiver.GetType().Name}: {Answer(() => Describe(retreiver.GetDocument(application)))}");
+    var process = new ActiveProcess { ProcessName = processName, ProductMajorPart = application.ProductMajorPart };
+    foreach (var provider in host.StatusProviders)
+        Console.WriteLine($"  {provider.GetType().Name}: {Answer(() => provider.GetApplicationStatus(process, application.WindowHandle)?.ToString() ?? "no status")}");
 }
 
 static string Describe(DocumentInfo document) =>

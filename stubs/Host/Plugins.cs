@@ -82,6 +82,9 @@ namespace ManicTime
         public IEnumerable<IDocumentRetreiver> DocumentRetreivers =>
             Services.GetServices<IDocumentRetreiver>().OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0);
 
+        public IEnumerable<ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.IApplicationStatusProvider> StatusProviders =>
+            Services.GetServices<ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.IApplicationStatusProvider>();
+
         private static object Create(IServiceProvider provider, Type type, PluginContext context)
         {
             var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
