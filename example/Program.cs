@@ -1,7 +1,17 @@
 // The start: does the host's part and no more. It loads every plug-in as the host does, then runs
 // the one job that its command line names and prints the result.
+using System.Text.Json;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using UIAComWrapper;
@@ -16,7 +26,11 @@ foreach (var (name, key) in new[] { ("DataDir", GlobalAppSettings.DataDirName), 
 
 if (positional.Length == 0)
 {
-    Console.Error.WriteLine("usage: document <process name> <window title> [Name=value ...]");
+    Console.Error.WriteLine("""
+        usage: document <process name> <window title> [Name=value ...]
+               dayview <type> <day> [Name=value ...]
+               activities <type> <first day> <last day> [query] [Name=value ...]
+        """);
     return 2;
 }
 
@@ -32,6 +46,10 @@ switch (positional[0])
             if (window.Length == 2) Document(window[0], window[1], next);
         }
         return 0;
+    case "dayview" when positional.Length >= 3:
+        return DayView(CreateTimeline(positional[1]), DateTime.Parse(positional[2]));
+    case "activities" when positional.Length >= 4:
+        return Activities(CreateTimeline(positional[1]), DateTime.Parse(positional[2]), DateTime.Parse(positional[3]), positional.ElementAtOrDefault(4));
     default:
         Console.Error.WriteLine($"unknown command or missing arguments: {string.Join(' ', positional)}");
         return 2;
@@ -66,3 +84,66 @@ static string Answer(Func<string> ask)
     try { return ask(); }
     catch (Exception e) { return $"stopped: {e.GetType().Name}: {e.Message}"; }
 }
+
+// A timeline of the registered type (the part after the slash will do), with the settings given as
+// Name=value: its own properties by name, anything else into its property bag. A password is kept
+// protected, as the host keeps it.
+Timeline CreateTimeline(string type)
+{
+    var typeName = host.Services.GetRequiredService<TimelineTypeRegistry>().TimelineFactories.Keys
+        .FirstOrDefault(k => k.Equals(type, StringComparison.OrdinalIgnoreCase) || k.EndsWith("/" + type, StringComparison.OrdinalIgnoreCase))
+        ?? throw new ArgumentException($"no timeline type {type}");
+    var timeline = host.Services.GetRequiredService<ITimelineFactory>().Create(typeName, "");
+    var hostNames = new[] { "DataDir", "DayStartShift", "JumpListRecentItems", "ProcessId", "ProductMajorPart", "WindowHandle", "AutomationTree" };
+    foreach (var (name, value) in named.Where(n => !hostNames.Contains(n.Key, StringComparer.OrdinalIgnoreCase)))
+    {
+        var property = timeline.GetType().GetProperty(name);
+        if (property == null)
+            timeline.Properties[name] = name == "Password" ? host.Services.GetRequiredService<IPE>().Encrypt(value) : value;
+        else
+            property.SetValue(timeline, value.StartsWith('[') || value.StartsWith('{')
+                ? JsonSerializer.Deserialize(value, property.PropertyType)
+                : Convert.ChangeType(value, property.PropertyType, System.Globalization.CultureInfo.InvariantCulture));
+    }
+    return timeline;
+}
+
+int DayView(Timeline timeline, DateTime day)
+{
+    var from = day.Date + settings.GetSnapshot().GetDayStartShift();
+    var done = new TaskCompletionSource();
+    ThreadHelper.WorkItemFailed += e => { Console.WriteLine($"{timeline.DisplayName}: error: {Unwrap(e).Message}"); done.TrySetResult(); };
+    host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
+        new Dictionary<Timeline, object> { [timeline] = null }, from, from.AddDays(1), (results, error) =>
+        {
+            foreach (var (loaded, result) in results)
+            {
+                Console.WriteLine($"{loaded.DisplayName}: {(error == null ? $"{result.Activities.Length} activities" : $"error: {Unwrap(error).Message}")}");
+                foreach (var activity in result?.Activities ?? [])
+                    Console.WriteLine(DescribeActivity(activity));
+            }
+            done.TrySetResult();
+        });
+    return done.Task.Wait(TimeSpan.FromMinutes(2)) ? 0 : 1;
+}
+
+int Activities(Timeline timeline, DateTime first, DateTime last, string query)
+{
+    var fetcher = host.Services.GetRequiredService<SourceTypeRegistry>().ActivityFetchers[timeline.SourceTypeName];
+    try
+    {
+        foreach (var activity in fetcher.Enumerate(timeline, DateOnly.FromDateTime(first).DayNumber, DateOnly.FromDateTime(last).DayNumber, query, DefaultNodeBehavior.None))
+            Console.WriteLine(DescribeActivity(activity));
+        return 0;
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"{timeline.DisplayName}: error: {Unwrap(e).Message}");
+        return 1;
+    }
+}
+
+static string DescribeActivity(Activity a) =>
+    $"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  [{a.Group?.DisplayName}]{(a.IsActive ? "" : "  (inactive)")}";
+
+static Exception Unwrap(Exception e) => e is AggregateException { InnerException: { } inner } ? Unwrap(inner) : e;

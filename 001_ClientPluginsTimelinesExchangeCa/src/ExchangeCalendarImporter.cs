@@ -29,9 +29,9 @@ public static partial class ExchangeCalendarImporter
         Func<string, string> decryptPassword, 
         TimeSpan dayStartShift)
     {
-        if(timeline.Properties.TryGetValue(ExchangeCalendarConstants.UsernameKeyName, out var passObj))
+        if(timeline.Properties.TryGetValue(ExchangeCalendarConstants.UsernameKeyName, out var userObj))
         {
-            if (timeline.Properties.TryGetValue(ExchangeCalendarConstants.PasswordKeyName, out var userObj))
+            if (timeline.Properties.TryGetValue(ExchangeCalendarConstants.PasswordKeyName, out var passObj))
             {
                 // The query window is widened by a day on each side, e.g. from 3 May to 4 May
                 // becomes 2 May to 5 May. This catches meetings that overlap the range edges;

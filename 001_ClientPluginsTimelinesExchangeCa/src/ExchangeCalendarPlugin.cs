@@ -6,7 +6,6 @@ using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.Plugins;
-using Finkit.ManicTime.Client.Views.WizardModel;
 using Finkit.ManicTime.Client.Views;
 using static ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarConstants;
 

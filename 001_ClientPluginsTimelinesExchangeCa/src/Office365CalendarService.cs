@@ -7,6 +7,14 @@ using Oblatix.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 using Office365TimeZone = ManicTime.Office365Calendar.Models.Office365TimeZone;
+using System.Collections.Generic;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -20,13 +28,65 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly Office365Credentials _credentials;
         private readonly TimelinesMessageClient _timelinesMessageClient;
         private readonly DataAccessApi _dataAccessApi;
+        private readonly IPE _ipe;
+        private readonly GlobalAppSettings _globalAppSettings;
 
-        public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi)
+        public Office365CalendarService(Office365Credentials globCredentials, Office365Authentication authentication, TimelinesMessageClient timelinesMessageClient, DataAccessApi dataAccessApi, IPE ipe, GlobalAppSettings globalAppSettings)
         {
+            _ipe = ipe;
+            _globalAppSettings = globalAppSettings;
             _credentials = globCredentials;
             _authentication = authentication;
             _timelinesMessageClient = timelinesMessageClient;
             _dataAccessApi = dataAccessApi;
+        }
+
+        /// <summary>
+        /// The timeline's entries of each day from startDate to endDate, newest day first, that
+        /// match the query.
+        /// </summary>
+        public IEnumerable<Activity> EnumerateCalendarEntries(Timeline timeline, Func<Group> createGroup, Func<Activity> createActivity, int startDate, int endDate, string query, Field field, Group parentGroup, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            TimeSpan dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+            for (int day = endDate; day >= startDate; day--)
+            {
+                DateTime from = day.AsStartDateTime(dayStartShift);
+                DateTime to = day.AsEndDateTime(dayStartShift);
+                // Only the entries that overlap the day, as the day view keeps them.
+                foreach (Activity activity in EnumerateCalendarEntries(timeline, createGroup, createActivity, from, to, query, field, parentGroup, defaultNodeBehavior)
+                    .Where(a => a.StartTime < to && a.EndTime > from))
+                {
+                    yield return activity;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The timeline's entries between from and to that match the query's text in the given
+        /// field (any field for Field.Any), under parentGroup, or at the top level when it is null.
+        /// </summary>
+        public IEnumerable<Activity> EnumerateCalendarEntries(Timeline timeline, Func<Group> createGroup, Func<Activity> createActivity, DateTime from, DateTime to, string query, Field field, Group parentGroup, DefaultNodeBehavior defaultNodeBehavior)
+        {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            // The token stored on the timeline is the one to read with, and to renew when it runs out.
+            if (exchangeCalendarTimeline.AccessToken != null)
+            {
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            }
+
+            Activity[] activities = ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline, createGroup ?? (() => new Group()), createActivity, from, to, this,
+                _ipe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift());
+            return activities.Where(a => (parentGroup == null || a.Group?.DisplayKey == parentGroup.DisplayKey) && Matches(a, query, field));
+        }
+
+        private static bool Matches(Activity activity, string query, Field field)
+        {
+            bool Contains(string text) => text != null && text.Contains(query, StringComparison.CurrentCultureIgnoreCase);
+
+            return string.IsNullOrEmpty(query)
+                || ((field == Field.Any || field == Field.Name) && Contains(activity.DisplayName))
+                || ((field == Field.Any || field == Field.Group) && Contains(activity.Group?.DisplayName))
+                || ((field == Field.Any || field == Field.Description) && Contains(activity.DetailsDescription));
         }
 
         public async Task<CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)

@@ -59,7 +59,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             AccessToken = timeline.AccessToken;
             // Each stored value is narrowed to a byte, so only the low 8 bits survive; values
             // above 255 wrap rather than throw.
-            SerializedTokenCache = timeline.SerializedTokenCache.Select(value => (byte)value).ToArray();
+            SerializedTokenCache = timeline.SerializedTokenCache?.Select(value => (byte)value).ToArray();
             SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
         }
     }

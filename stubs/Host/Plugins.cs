@@ -65,14 +65,14 @@ namespace ManicTime
             {
                 foreach (var assembly in assemblies)
                 {
-                    foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                    foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                         ((IServiceConfigurator)Create(configuring, type, contexts[assembly])).ConfigureServices(services);
                 }
             }
 
             var provider = services.BuildServiceProvider();
             var plugins = assemblies
-                .SelectMany(a => a.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => (a, t)))
+                .SelectMany(a => LoadableTypes(a).Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => (a, t)))
                 .Select(p => Create(provider, p.t, contexts[p.a]))
                 .ToList();
             return new PluginHost(provider, plugins);
@@ -84,6 +84,13 @@ namespace ManicTime
 
         public IEnumerable<ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.IApplicationStatusProvider> StatusProviders =>
             Services.GetServices<ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking.IApplicationStatusProvider>();
+
+        /// <summary>The types that load here: the WPF views of a part do not, and are passed over.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); }
+        }
 
         private static object Create(IServiceProvider provider, Type type, PluginContext context)
         {

@@ -7,6 +7,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 public class ExchangeCalendarService
 {
     /// <summary>
+    /// The Exchange Web Services address; the EWS_ADDRESS setting may point it elsewhere.
+    /// </summary>
+    private static string OFFICE_365_EXCHANGE_CALENDAR_API =>
+        Environment.GetEnvironmentVariable("EWS_ADDRESS") ?? "https://outlook.office365.com/EWS/Exchange.asmx";
+
+    /// <summary>
     /// Signs in with the given user name and password and returns up to 500 calendar entries
     /// between from and to. Throws when the server reports anything other than success.
     /// </summary>

@@ -17,6 +17,7 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -260,8 +261,36 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     ConnectionStatusVisible = true;
                     return false;
                 }
+
+                SaveTimeline();
                 return true;
             });
+        }
+
+        /// <summary>
+        /// Creates the timeline, or updates the edited one, with the page's settings and the
+        /// credentials of the tested connection.
+        /// </summary>
+        private void SaveTimeline()
+        {
+            var timeline = (ExchangeCalendarTimeline)(State.EditedTimeline ?? _timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, Title));
+            timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Timelines_ExchangeCalendar_Name"] : Title;
+            timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
+            timeline.Color = GetColor();
+            timeline.SourceAddress = "";
+            timeline.AccessToken = _credentials.AccessToken;
+            timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_credentials.ValidUntil);
+            timeline.SerializedTokenCache = _credentials.SerializedTokenCache?.Select(x => (int)x).ToArray();
+            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
+
+            if (State.EditedTimeline is null)
+            {
+                State.AddTimeline(timeline);
+            }
+            else
+            {
+                State.UpdateTimeline(timeline);
+            }
         }
     }
 }
