@@ -61,13 +61,18 @@ public class CustomTitleTests
         using var host = StartWithRules(
             "word\tnothing here",
             "word\t(.*) - Word\t\t\t\\[(.*)\\]");
+        var document = host.Ask<CustomTitleRetreiver>("WORD", "report.docx - Word [final]");
+        Assert.Equal("report.docx", document.DocumentGroupName);
+        Assert.Equal("final", document.DocumentName);
+
+        // The same window with the same title keeps its answer, even when the rules change.
         var commonRules = host.Services.GetRequiredService<CustomTitleRetreiver>().GetCommonRulesFilePath();
         File.WriteAllText(commonRules, "word\t^no (.*)\t\t\t\t\t\tcommon");
         try
         {
-            var document = host.Ask<CustomTitleRetreiver>("WORD", "report.docx - Word [final]");
-            Assert.Equal("report.docx", document.DocumentGroupName);
-            Assert.Equal("final", document.DocumentName);
+            File.WriteAllText(LocalRules(host), "");
+            Thread.Sleep(500);
+            Assert.Same(document, host.Ask<CustomTitleRetreiver>("WORD", "report.docx - Word [final]"));
             Assert.Equal("common", host.Ask<CustomTitleRetreiver>("word", "no dash").DocumentGroupName);
             Assert.Null(host.Ask<CustomTitleRetreiver>("excel", "report.docx - Word"));
         }
@@ -75,10 +80,6 @@ public class CustomTitleTests
         {
             File.Delete(commonRules);
         }
-
-        // The same window with the same title keeps its answer.
-        File.WriteAllText(LocalRules(host), "");
-        Assert.Equal("report.docx", host.Ask<CustomTitleRetreiver>("word", "report.docx - Word [final]").DocumentGroupName);
     }
 
     [Fact]
