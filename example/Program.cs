@@ -1,6 +1,7 @@
 // The start: does the host's part and no more. It loads every plug-in as the host does, then runs
 // the one job that its command line names and prints the result.
 using System.Text.Json;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Servers.Repositories;
@@ -30,6 +31,7 @@ if (positional.Length == 0)
         usage: document <process name> <window title> [Name=value ...]
                dayview <type> <day> [Name=value ...]
                activities <type> <first day> <last day> [query] [Name=value ...]
+               wizard <type> [Name=value ...]
         """);
     return 2;
 }
@@ -50,6 +52,8 @@ switch (positional[0])
         return DayView(CreateTimeline(positional[1]), DateTime.Parse(positional[2]));
     case "activities" when positional.Length >= 4:
         return Activities(CreateTimeline(positional[1]), DateTime.Parse(positional[2]), DateTime.Parse(positional[3]), positional.ElementAtOrDefault(4));
+    case "wizard" when positional.Length >= 2:
+        return Wizard(CreateTimeline(positional[1]));
     default:
         Console.Error.WriteLine($"unknown command or missing arguments: {string.Join(' ', positional)}");
         return 2;
@@ -147,3 +151,40 @@ static string DescribeActivity(Activity a) =>
     $"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  {a.DisplayName}  [{a.Group?.DisplayName}]{(a.IsActive ? "" : "  (inactive)")}";
 
 static Exception Unwrap(Exception e) => e is AggregateException { InnerException: { } inner } ? Unwrap(inner) : e;
+
+// The add / edit timeline wizard's page for an edited timeline, as far as it runs without WPF: it
+// signs in with the key's stored token and lists the calendars, those of the timeline ticked.
+int Wizard(Timeline timeline)
+{
+    var page = (WizardModel<TimelineEditorWizardState>)host.Services.GetRequiredService<SourceTypeRegistry>().AddTimelineViewModelFactories[timeline.SourceTypeName]();
+    page.State.EditedTimeline = timeline;
+    var done = new TaskCompletionSource();
+    page.PropertyChanged += (_, e) => { if (e.PropertyName is "CalendarListVisible" or "Error") done.TrySetResult(); };
+    // An async page reports its failures to the context it started on, as the dispatcher would show them.
+    SynchronizationContext.SetSynchronizationContext(new FailureContext(e => { Console.WriteLine($"error: {Unwrap(e).Message}"); done.TrySetResult(); }));
+    try
+    {
+        page.OnViewLoaded(false);
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"error: {Unwrap(e).Message}");
+        return 1;
+    }
+    done.Task.Wait(TimeSpan.FromMinutes(2));
+    foreach (var calendar in page.GetType().GetProperty("CalendarList")?.GetValue(page) as IEnumerable<object> ?? [])
+    {
+        string Value(string name) => calendar.GetType().GetProperty(name)?.GetValue(calendar)?.ToString();
+        Console.WriteLine($"  [{(Value("IsChecked") == "True" ? "x" : " ")}] {Value("Name")} ({Value("Id")})");
+    }
+    return 0;
+}
+
+class FailureContext(Action<Exception> onFailure) : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback callback, object state) => ThreadPool.QueueUserWorkItem(_ =>
+    {
+        try { callback(state); }
+        catch (Exception e) { onFailure(e); }
+    });
+}

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Diagnostics;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -17,5 +18,7 @@ public class GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        // Transient, so each add-timeline dialog gets a fresh wizard page.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

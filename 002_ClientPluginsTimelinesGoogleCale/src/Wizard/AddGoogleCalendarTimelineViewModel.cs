@@ -7,9 +7,7 @@ using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Plugins;
 using Finkit.ManicTime.Common.ScreenSystem;
-using Finkit.ManicTime.Common.WindowsServices.Threading;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 
@@ -270,11 +268,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return false;
 
                 timeline = (GoogleCalendarTimeline)_timelineFactory.Create(
-                    GoogleCalendarPlugin.TIMELINE_KIND,
+                    GoogleCalendarPlugin.TimelineTypeName,
                     "");
 
                 timeline.SourceAddress = "";
-                timeline.SourceTypeName = GoogleCalendarPlugin.TIMELINE_KIND;
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.TimelineKey = _timelineKey;
             }
             else
