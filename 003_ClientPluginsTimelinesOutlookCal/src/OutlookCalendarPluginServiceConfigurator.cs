@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,6 +11,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // Registered as singletons, so the container gives out one shared loader and fetcher.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            // Transient, so each add-timeline dialog gets a fresh wizard page.
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

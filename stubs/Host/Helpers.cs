@@ -133,3 +133,45 @@ namespace Oblatix.ManicTime.Client.Timelines.Messaging
         }
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class RandomColorGenerator
+    {
+        /// <summary>A color picked from the text, the same for the same text.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var hash = 2166136261;
+            foreach (var c in text ?? "")
+                hash = (hash ^ c) * 16777619;
+            return (int)(hash & 0xffffff);
+        }
+    }
+
+    public static class DateTimeHelper
+    {
+        /// <summary>The day start shift in force; the host keeps it up to date with the settings.</summary>
+        public static TimeSpan DayStartShift { get; set; }
+
+        /// <summary>The shifted time of an unshifted one: midnight becomes the day's start.</summary>
+        public static DateTime FromUnshiftedDateTime(DateTime time) => time + DayStartShift;
+    }
+}
+
+namespace Finkit.ManicTime.Shared
+{
+    public static class StringExtensions
+    {
+        public static string EmptyIfNull(this string text) => text ?? "";
+    }
+}
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    public static class MarshalEx
+    {
+        /// <summary>The running instance of a COM program. There is no COM here: it is never running.</summary>
+        public static object GetActiveObject(string progId) =>
+            throw new System.Runtime.InteropServices.COMException($"{progId} is not running.", unchecked((int)0x800401E3));
+    }
+}

@@ -53,6 +53,8 @@ namespace ManicTime
             var assemblies = Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll")
                 .Select(Assembly.LoadFrom).OrderBy(a => a.GetName().Name).ToArray();
             var dataDir = settings.GetSnapshot().DataDir();
+            Finkit.ManicTime.Shared.Helpers.DateTimeHelper.DayStartShift = settings.GetSnapshot().GetDayStartShift();
+            settings.Subscribe(s => Finkit.ManicTime.Shared.Helpers.DateTimeHelper.DayStartShift = s.GetDayStartShift());
             var contexts = assemblies.ToDictionary(a => a, a => new PluginContext(a.GetName().Name,
                 Path.GetDirectoryName(a.Location), Path.Combine(dataDir, "Plugins", a.GetName().Name)));
 

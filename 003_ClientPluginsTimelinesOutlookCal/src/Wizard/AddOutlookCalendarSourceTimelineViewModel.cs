@@ -2,7 +2,6 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Utils;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
@@ -17,7 +16,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using Finkit.ManicTime.Common.Environment;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
@@ -215,8 +213,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 
 			if (State.EditedTimeline == null)
 			{
-				timeline = (OutlookCalendarTimeline)_timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-				timeline.SourceTypeName = "OutlookCalendar";
+				timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, "OutlookCalendar");
+				timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 			}
 			else
 			{
