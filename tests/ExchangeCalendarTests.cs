@@ -44,6 +44,8 @@ public class ExchangeCalendarTests
         var (tomorrow, _) = host.LoadDay(timeline, Calendars.Day.AddDays(1));
 
         Assert.Null(error);
+        // The token still had time: it was not renewed, so the timeline was not saved anew.
+        Assert.Null(timeline.Timestamp);
         Assert.Equal(new[] { "Standup (Room 4) 14 09:00-14 09:15", "Late review 14 23:00-15 00:00" }, today.Activities.Select(Calendars.Times));
         Assert.Single(today.Activities.Select(a => a.Group).Distinct());
         Assert.Equal(new[] { "Late review 15 00:00-15 01:00", "Holiday 15 00:00-16 00:00 inactive" }, tomorrow.Activities.Select(Calendars.Times));
