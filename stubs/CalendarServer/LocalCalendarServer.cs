@@ -64,6 +64,7 @@ public sealed class LocalCalendarServer : IAsyncDisposable
     /// <summary>Starts on 127.0.0.1 (port 0: any free one), https with the certificate in the file, made when missing.</summary>
     public static async Task<LocalCalendarServer> StartAsync(string dataFile, string certificateFile, int httpPort = 0, int httpsPort = 0)
     {
+        _ = JsonSerializer.Deserialize<CalendarData>(File.ReadAllText(dataFile), Json);
         var certificate = LoadOrCreateCertificate(certificateFile);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
