@@ -48,10 +48,11 @@ namespace ManicTime
             Plugins = plugins;
         }
 
-        public static PluginHost Start(GlobalAppSettings settings, Action<IServiceCollection> addHostServices = null)
+        public static PluginHost Start(GlobalAppSettings settings)
         {
             var assemblies = Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll")
                 .Select(Assembly.LoadFrom).OrderBy(a => a.GetName().Name).ToArray();
+            var types = assemblies.ToDictionary(a => a, a => LoadableTypes(a).ToArray());
             var dataDir = settings.GetSnapshot().DataDir();
             Finkit.ManicTime.Shared.Helpers.DateTimeHelper.DayStartShift = settings.GetSnapshot().GetDayStartShift();
             settings.Subscribe(s => Finkit.ManicTime.Shared.Helpers.DateTimeHelper.DayStartShift = s.GetDayStartShift());
@@ -61,20 +62,19 @@ namespace ManicTime
             var services = new ServiceCollection();
             services.AddLogging();
             services.AddSingleton(settings);
-            addHostServices?.Invoke(services);
             HostServices.Add(services);
             using (var configuring = services.BuildServiceProvider())
             {
                 foreach (var assembly in assemblies)
                 {
-                    foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                    foreach (var type in types[assembly].Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                         ((IServiceConfigurator)Create(configuring, type, contexts[assembly])).ConfigureServices(services);
                 }
             }
 
             var provider = services.BuildServiceProvider();
             var plugins = assemblies
-                .SelectMany(a => LoadableTypes(a).Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => (a, t)))
+                .SelectMany(a => types[a].Where(t => t.GetCustomAttribute<PluginAttribute>() != null).Select(t => (a, t)))
                 .Select(p => Create(provider, p.t, contexts[p.a]))
                 .ToList();
             return new PluginHost(provider, plugins);
