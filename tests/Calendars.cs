@@ -5,7 +5,6 @@ using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -74,19 +73,10 @@ internal static class Calendars
     public static (DayViewLoadResult Result, Exception Error) LoadDay(this PluginHost host, Timeline timeline, DateTime day)
     {
         var done = new TaskCompletionSource<(DayViewLoadResult, Exception)>();
-        void Failed(Exception e) => done.TrySetResult((null, e));
-        ThreadHelper.WorkItemFailed += Failed;
-        try
-        {
-            host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
-                new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
-                (results, error) => done.TrySetResult((results[timeline], error)));
-            return done.Task.Wait(TimeSpan.FromSeconds(30)) ? done.Task.Result : throw new TimeoutException();
-        }
-        finally
-        {
-            ThreadHelper.WorkItemFailed -= Failed;
-        }
+        host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
+            new Dictionary<Timeline, object> { [timeline] = null }, day, day.AddDays(1),
+            (results, error) => done.TrySetResult((results[timeline], error)));
+        return done.Task.Wait(TimeSpan.FromSeconds(30)) ? done.Task.Result : throw new TimeoutException();
     }
 
     public static Activity[] Fetch(this PluginHost host, Timeline timeline, DateTime first, DateTime last, string query = null) =>

@@ -2,6 +2,8 @@ using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -84,6 +86,10 @@ public class ExchangeCalendarTests
 
         Assert.Null(error);
         Assert.Equal(new[] { "Late review 15 00:00-15 01:00", "Holiday 15 00:00-16 00:00 inactive" }, tomorrow.Activities.Select(Calendars.Times));
+        // The importer itself drops the items of the widened query window that miss the day.
+        var events = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, () => new Group(), () => new Activity(),
+            Calendars.Day.AddDays(1), Calendars.Day.AddDays(2), host.Services.GetRequiredService<Office365CalendarService>(), ipe.Decrypt, TimeSpan.Zero);
+        Assert.Equal(tomorrow.Activities.Select(Calendars.Times), events.Select(Calendars.Times));
 
         timeline.Properties[ExchangeCalendarConstants.PasswordKeyName] = ipe.Encrypt("wrong");
         var (_, refused) = host.LoadDay(timeline, Calendars.Day);

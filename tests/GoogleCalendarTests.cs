@@ -13,14 +13,14 @@ public class GoogleCalendarTests
     private const string Type = GoogleCalendarPlugin.TimelineTypeName;
 
     /// <summary>A timeline whose key has a stored token, as a finished sign-in leaves it.</summary>
-    private static GoogleCalendarTimeline SignedIn(PluginHost host, params string[] calendars)
+    private static GoogleCalendarTimeline SignedIn(PluginHost host, string[] calendars, string token = "google-token")
     {
         var contentDir = Path.Combine(host.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().DataDir(), "Plugins", "ClientPlugins.Timelines.GoogleCalendar");
         Directory.CreateDirectory(contentDir);
         File.WriteAllText(Path.Combine(contentDir, "client_secrets.json"), """{"installed":{"client_id":"id","client_secret":"secret"}}""");
         var timeline = (GoogleCalendarTimeline)host.Create(Type);
         File.WriteAllText(Path.Combine(contentDir, "Google.Apis.Auth.OAuth2.Responses.TokenResponse-" + timeline.TimelineKey),
-            $$"""{"access_token":"google-token","token_type":"Bearer","expires_in":86400,"refresh_token":"r","IssuedUtc":"{{DateTime.UtcNow:o}}"}""");
+            $$"""{"access_token":"{{token}}","token_type":"Bearer","expires_in":86400,"refresh_token":"r","IssuedUtc":"{{DateTime.UtcNow:o}}"}""");
         timeline.CalendarsToShow = calendars;
         return timeline;
     }
@@ -44,7 +44,7 @@ public class GoogleCalendarTests
     {
         using var host = Calendars.Start();
 
-        var timeline = SignedIn(host, "work", "home");
+        var timeline = SignedIn(host, ["work", "home"]);
 
         var (today, error) = host.LoadDay(timeline, Calendars.Day);
         var (tomorrow, _) = host.LoadDay(timeline, Calendars.Day.AddDays(1));
@@ -60,7 +60,7 @@ public class GoogleCalendarTests
     {
         using var host = Calendars.Start();
 
-        var activities = host.Fetch(SignedIn(host, "work"), Calendars.Day, Calendars.Day.AddDays(1));
+        var activities = host.Fetch(SignedIn(host, ["work"]), Calendars.Day, Calendars.Day.AddDays(1));
 
         Assert.Equal(new[] { "Late review 15 00:00-15 01:00", "Late review 14 23:00-15 00:00", "Standup (Room 4) 14 09:00-14 09:15" },
             activities.Select(Calendars.Times));
@@ -71,7 +71,7 @@ public class GoogleCalendarTests
     {
         using var host = Calendars.Start();
         var page = (AddGoogleCalendarTimelineViewModel)host.Services.GetRequiredService<SourceTypeRegistry>().AddTimelineViewModelFactories[Type]();
-        page.State.EditedTimeline = SignedIn(host, "home");
+        page.State.EditedTimeline = SignedIn(host, ["home"]);
         var listed = new TaskCompletionSource();
         page.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(page.CalendarListVisible)) listed.TrySetResult(); };
 
@@ -79,6 +79,19 @@ public class GoogleCalendarTests
 
         Assert.True(listed.Task.Wait(TimeSpan.FromSeconds(30)));
         Assert.Equal(new[] { ("work", false), ("home", true) }, page.CalendarList.Select(c => (c.Id, c.IsChecked)));
+        Assert.False(page.AuthorizeCommand.CanExecute);
+
+        // A refused token: the page shows the error, with an empty list, and does not fail.
+        page = (AddGoogleCalendarTimelineViewModel)host.Services.GetRequiredService<SourceTypeRegistry>().AddTimelineViewModelFactories[Type]();
+        page.State.EditedTimeline = SignedIn(host, ["home"], "revoked");
+        var failed = new TaskCompletionSource();
+        page.AuthorizeCommand.CanExecuteChanged += (_, _) => failed.TrySetResult();
+
+        page.OnViewLoaded(false);
+
+        Assert.True(failed.Task.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Empty(page.CalendarList);
+        Assert.False(page.ConnectionSuccessful);
         Assert.False(page.AuthorizeCommand.CanExecute);
     }
 }

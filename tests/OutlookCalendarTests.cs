@@ -27,26 +27,22 @@ public class OutlookCalendarTests
     }
 
     [Fact]
-    public void LoaderReportsTheImportErrorForEachTimelineOnItsOwn()
+    public void LoaderReportsEveryTimelineInOneCallWithTheImportError()
     {
         using var host = TestHost.Start();
         var timelines = new[] { host.Create(Type), host.Create(Type) };
-        var reports = new List<(Timeline Timeline, DayViewLoadResult Result, Exception Error)>();
-        var done = new CountdownEvent(2);
+        var reported = new TaskCompletionSource<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)>();
 
         host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[Type].BeginLoad(
-            timelines.ToDictionary(t => t, _ => (object)null), Calendars.Day, Calendars.Day.AddDays(1), (results, error) =>
-            {
-                lock (reports)
-                    reports.AddRange(results.Select(r => (r.Key, r.Value, error)));
-                done.Signal();
-            });
+            timelines.ToDictionary(t => t, _ => (object)null), Calendars.Day, Calendars.Day.AddDays(1),
+            (results, error) => reported.TrySetResult((results, error)));
 
-        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
-        Assert.Equal(timelines, reports.Select(r => r.Timeline));
-        Assert.All(reports, r => Assert.Null(r.Result));
-        Assert.All(reports, r => Assert.NotNull(r.Error));
-        Assert.Throws(reports[0].Error.GetType(), () => host.Fetch(timelines[0], Calendars.Day, Calendars.Day.AddDays(2)));
+        Assert.True(reported.Task.Wait(TimeSpan.FromSeconds(30)));
+        var (results, error) = reported.Task.Result;
+        Assert.Equal(timelines, results.Keys);
+        Assert.All(results.Values, Assert.Null);
+        Assert.NotNull(error);
+        Assert.Throws(error.GetType(), () => host.Fetch(timelines[0], Calendars.Day, Calendars.Day.AddDays(2)));
     }
 
     [Fact]

@@ -37,39 +37,47 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         /// <summary>
         /// Returns at once. The callback runs later on a worker thread, so callers must marshal to
-        /// the UI thread themselves. Exceptions thrown inside the work item are not passed to
-        /// onLoadComplete here.
+        /// the UI thread themselves. An exception thrown inside the work item is passed to
+        /// onLoadComplete.
         /// </summary>
         public void BeginLoad(Dictionary<Timeline, object?> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>?, Exception?> onLoadComplete)
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
-                // Only the timeline keys are used; the stored timestamps are ignored, and every
-                // timeline is fetched again on each load.
-                Dictionary<Timeline, Activity[]> timelines2Activities = timelinesWithTimestamps.Keys.ToDictionary(gg => gg, timeline =>
+                try
                 {
-                    #region query handling - creating groups
-                    Field? groupByField = GetGroupByField(timeline);
-                    // Groups are created only when the timeline asks for grouping; a null factory
-                    // leaves the entries ungrouped.
-                    Func<Group>? createGroup = groupByField is not null ? () => _timelineEntityFactory.Create<Group>(timeline) : default(Func<Group>?);
-                    #endregion
+                    // Only the timeline keys are used; the stored timestamps are ignored, and every
+                    // timeline is fetched again on each load.
+                    Dictionary<Timeline, Activity[]> timelines2Activities = timelinesWithTimestamps.Keys.ToDictionary(gg => gg, timeline =>
+                    {
+                        #region query handling - creating groups
+                        Field? groupByField = GetGroupByField(timeline);
+                        // Groups are created only when the timeline asks for grouping; a null factory
+                        // leaves the entries ungrouped.
+                        Func<Group>? createGroup = groupByField is not null ? () => _timelineEntityFactory.Create<Group>(timeline) : default(Func<Group>?);
+                        #endregion
 
-                    #region query handling - create activities
-                    Func<Activity> createActivityEntity = () => _timelineEntityFactory.Create<Activity>(timeline);
-                    #endregion
+                        #region query handling - create activities
+                        Func<Activity> createActivityEntity = () => _timelineEntityFactory.Create<Activity>(timeline);
+                        #endregion
 
-                    // Keeps only activities that overlap the requested window. For example, with a
-                    // window of 9:00–17:00, an entry from 8:00 to 9:00 is dropped, while one from
-                    // 16:30 to 18:00 is kept.
-                    Activity[] activities = _office365CalendarService.EnumerateCalendarEntries(timeline, createGroup, createActivityEntity, fromLocalTime, toLocalTime, null, Field.Any, parentGroup: null, default(DefaultNodeBehavior)).Where(a => a.StartTime < toLocalTime && a.EndTime > fromLocalTime).ToArray();
-                    return activities;
-                });
+                        // Keeps only activities that overlap the requested window. For example, with a
+                        // window of 9:00–17:00, an entry from 8:00 to 9:00 is dropped, while one from
+                        // 16:30 to 18:00 is kept.
+                        Activity[] activities = _office365CalendarService.EnumerateCalendarEntries(timeline, createGroup, createActivityEntity, fromLocalTime, toLocalTime, null, Field.Any, parentGroup: null, default(DefaultNodeBehavior)).Where(a => a.StartTime < toLocalTime && a.EndTime > fromLocalTime).ToArray();
+                        return activities;
+                    });
 
-                // Every result has no folders and a null timestamp, so the next load cannot skip
-                // any timeline as unchanged.
-                Dictionary<Timeline, DayViewLoadResult> timelines2DayViews = timelines2Activities.ToDictionary(gg => gg.Key, gg => new DayViewLoadResult(activities: gg.Value, folders: Array.Empty<Folder>(), timestamp: null));
-                onLoadComplete(timelines2DayViews, null);
+                    // Every result has no folders and a null timestamp, so the next load cannot skip
+                    // any timeline as unchanged.
+                    Dictionary<Timeline, DayViewLoadResult> timelines2DayViews = timelines2Activities.ToDictionary(gg => gg.Key, gg => new DayViewLoadResult(activities: gg.Value, folders: Array.Empty<Folder>(), timestamp: null));
+                    onLoadComplete(timelines2DayViews, null);
+                }
+                catch (Exception ex)
+                {
+                    // A failed fetch is reported for every timeline, with a null result for each.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(gg => gg, gg => default(DayViewLoadResult)), ex);
+                }
             });
         }
     }

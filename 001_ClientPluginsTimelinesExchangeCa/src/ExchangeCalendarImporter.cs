@@ -169,6 +169,11 @@ public static partial class ExchangeCalendarImporter
                     continue;
             }
 
+            // A timed item from the widened query window that does not overlap the range is
+            // skipped, as in the cloud variant.
+            if (!calendarItem.IsAllDayEvent && (calendarItem.Start.ToLocalTime() >= to || calendarItem.End.ToLocalTime() <= from))
+                continue;
+
             var activity = getNewActivity();
 
             activity.SourceId = calendarItem.ItemId.Id;

@@ -135,13 +135,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             timeline.SerializedTokenCache = _credentials.SerializedTokenCache
                 .Select(x => (int)x)
                 .ToArray();
+            // Set before the save, so the saved copy carries the format of the cache it holds.
+            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
             // Blocks until the save finishes; the timestamp from the saved copy is kept so the
             // next save is based on it.
             var tl = _timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
             timeline.Timestamp = tl.Timestamp;
-            // Set after the save, so the saved copy carries the format that was on the timeline
-            // before.
-            timeline.SerializedTokenCacheFormat = _credentials.SerializedTokenCacheFormat;
         }
     }
 }

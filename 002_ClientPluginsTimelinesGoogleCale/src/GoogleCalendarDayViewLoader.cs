@@ -26,36 +26,38 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
 
             // Runs on a worker thread, so onLoadComplete is called off the caller's thread, once
-            // per timeline or once for all on an outer failure.
+            // for all timelines.
             ThreadHelper.QueueUserWorkItem(() =>
             {
                 try
                 {
+                    var results = new Dictionary<Timeline, DayViewLoadResult>();
+                    Exception error = null;
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        // A failure on one timeline is reported with a null result for it alone
-                        // and does not stop the remaining timelines.
+                        // A failure on one timeline gives a null result for it alone, is reported
+                        // with the results, and does not stop the remaining timelines.
                         try
                         {
-                            // Each timeline is reported as soon as it loads, in a one-entry
-                            // dictionary, rather than waiting for the whole set.
-                            onLoadComplete(new[] { timeline }.ToDictionary(a => a,
-                               a => new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
-                                        ((GoogleCalendarTimeline)a).CalendarsToShow,
+                            // Each result is kept, and the whole set is reported in one call.
+                            results[timeline] = new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+                                        ((GoogleCalendarTimeline)timeline).CalendarsToShow,
                                         fromLocalTime,
-                                        toLocalTime), new Folder[0], null)), null);
+                                        toLocalTime), new Folder[0], null);
                         }
                         catch (Exception ex)
                         {
-                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                            results[timeline] = null;
+                            error = ex;
                         }
                     }
 
+                    onLoadComplete(results, error);
                 }
                 catch (Exception ex)
                 {
                     // Reached only by errors outside the per-timeline handler; every timeline then
-                    // gets a null result, including ones already reported.
+                    // gets a null result.
                     onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
                 }
             });

@@ -34,10 +34,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
+                    var results = new Dictionary<Timeline, DayViewLoadResult>();
+                    Exception error = null;
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
                         // This inner catch keeps one failing timeline from stopping the rest. The
-                        // failed timeline is reported with a default result and the exception.
+                        // failed timeline gets a default result, and its exception is reported.
                         try
                         {
                                 // The settings snapshot is read again for each timeline, so each
@@ -50,19 +52,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             Group GetGroup() => _timelineEntityFactory.Create<Group>(outlookCalendarTimeline);
                             Activity GetActivity() => _timelineEntityFactory.Create<Activity>(outlookCalendarTimeline);
 
-                            // Results are reported once per timeline, as each one finishes, rather
-                            // than all together at the end.
-                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ =>
+                            // Each result is kept, and all are reported together at the end, in one call.
+                            results[timeline] =
                                 new DayViewLoadResult(OutlookCalendarImporter.GetEvents(outlookCalendarTimeline.OutlookCalendars, outlookCalendarTimeline.UseCategories, GetGroup, GetActivity, fromLocalTime, toLocalTime, dayStartShift),
-                                    Array.Empty<Folder>(), null)), null);
+                                    Array.Empty<Folder>(), null);
                         }
                         catch (Exception ex)
                         {
                             ApplicationLog.WriteError(ex);
-                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ =>
-                                default(DayViewLoadResult)), ex);
+                            results[timeline] = default(DayViewLoadResult);
+                            error = ex;
                         }
                     }
+
+                    onLoadComplete(results, error);
                 }
                 catch (Exception ex)
                 {

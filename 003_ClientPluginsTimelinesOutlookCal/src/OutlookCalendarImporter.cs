@@ -302,6 +302,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             .InvokeMember("GetNext", BindingFlags.InvokeMethod, null, ters, null);
                     }
 
+                    Marshal.ReleaseComObject(ters);
                     Marshal.ReleaseComObject(calendarObject);
                     Marshal.ReleaseComObject(items);
                 }

@@ -46,7 +46,18 @@ public class ExchangeCalendarService
             MaxEntriesReturnedSpecified = true
         };
 
-        return GetCalendarItems(client, calendarView);
+        // The client is closed after the request, or aborted when the request fails.
+        try
+        {
+            var calendarItems = GetCalendarItems(client, calendarView);
+            client.Close();
+            return calendarItems;
+        }
+        catch
+        {
+            client.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient connector, CalendarViewType calendarView)

@@ -147,7 +147,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current[Resources.DEFAULT_TIMELINE_NAME]
                     : State.EditedTimeline.DisplayName;
 
-                await LoadCalendarList();
+                // A failure to list the calendars is reported as the Error and leaves an empty list.
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    CalendarList = Array.Empty<GoogleCalendarListItem>();
+                    Error = ex;
+                }
             }
 
             // Signing in is only offered for a new timeline; an edited timeline keeps the key and
@@ -161,6 +170,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 IsRefreshing = true;
                 ShowCancelButton = true;
+                // An earlier failure no longer counts once sign-in is tried again.
+                Error = null;
 
                 _globalCancellationTokenSource = new CancellationTokenSource();
 
