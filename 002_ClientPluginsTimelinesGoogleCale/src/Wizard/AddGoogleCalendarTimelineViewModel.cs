@@ -147,14 +147,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current[Resources.DEFAULT_TIMELINE_NAME]
                     : State.EditedTimeline.DisplayName;
 
-                // A failure to list the calendars is reported as the Error and leaves an empty list.
+                // A failure to list the calendars is reported as the Error and leaves an empty list
+                // where there was none.
                 try
                 {
                     await LoadCalendarList();
                 }
                 catch (Exception ex)
                 {
-                    CalendarList = Array.Empty<GoogleCalendarListItem>();
+                    CalendarList ??= Array.Empty<GoogleCalendarListItem>();
                     Error = ex;
                 }
             }
@@ -199,13 +200,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
 
             // The calendar list is loaded even after a failed or cancelled sign-in, and its own
-            // failure is reported as the Error.
+            // failure is reported as the Error and leaves an empty list where there was none.
             try
             {
                 await LoadCalendarList();
             }
             catch (Exception ex)
             {
+                CalendarList ??= Array.Empty<GoogleCalendarListItem>();
                 Error = ex;
             }
 
