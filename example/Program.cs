@@ -9,7 +9,6 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -116,7 +115,6 @@ int DayView(Timeline timeline, DateTime day)
 {
     var from = day.Date + settings.GetSnapshot().GetDayStartShift();
     var done = new TaskCompletionSource();
-    ThreadHelper.WorkItemFailed += e => { Console.WriteLine($"{timeline.DisplayName}: error: {Unwrap(e).Message}"); done.TrySetResult(); };
     host.Services.GetRequiredService<SourceTypeRegistry>().DayViewLoaders[timeline.SourceTypeName].BeginLoad(
         new Dictionary<Timeline, object> { [timeline] = null }, from, from.AddDays(1), (results, error) =>
         {

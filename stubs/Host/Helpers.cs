@@ -31,14 +31,12 @@ namespace Finkit.ManicTime.Shared.Helpers
 
     public static class ThreadHelper
     {
-        /// <summary>Raised when a queued work item throws; the host logs it.</summary>
-        public static event Action<Exception> WorkItemFailed = Logging.ApplicationLog.WriteError;
-
+        /// <summary>Runs the work on a pool thread; the host logs a failure that the work lets out.</summary>
         public static void QueueUserWorkItem(Action work) =>
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try { work(); }
-                catch (Exception e) { WorkItemFailed(e); }
+                catch (Exception e) { Logging.ApplicationLog.WriteError(e); }
             });
     }
 
