@@ -42,16 +42,16 @@ public class BraveTests
         Assert.Equal("example.com/page?q=1", ValueAt(Tree));
         Assert.Null(ValueAt(Tree.Replace("      ToolBar\n", "").Replace("  Group", "Group").Replace("  Edit", "Edit")));
         Assert.Null(ValueAt(Tree, element => element.Current.Name == "other"));
-        Assert.Equal("Example Domain", BrowserHelpers.ap(7));
+        Assert.Equal("Example Domain", BrowserHelpers.GetTabTitle(7));
     }
 
     [Fact]
     public void AddressTextBecomesAUri()
     {
-        Assert.Equal("https://example.com/a?b=1", BrowserHelpers.ao("https://example.com/a?b=1").ToString());
-        Assert.Equal("example.com", BrowserHelpers.ao("example.com/page").Host);
-        Assert.Null(BrowserHelpers.ao(""));
-        Assert.Null(BrowserHelpers.ao("two words"));
+        Assert.Equal("https://example.com/a?b=1", BrowserHelpers.ParseAddress("https://example.com/a?b=1").ToString());
+        Assert.Equal("example.com", BrowserHelpers.ParseAddress("example.com/page").Host);
+        Assert.Null(BrowserHelpers.ParseAddress(""));
+        Assert.Null(BrowserHelpers.ParseAddress("two words"));
     }
 
     [Fact]

@@ -52,7 +52,7 @@ public class Brave116Automation : IAutomationDocumentRetreiver
     /// </summary>
     public ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocumentFromProcess(IntPtr windowHandle)
     {
-        var url = BrowserHelpers.ao(pathWalker.GetTextValue(windowHandle));
+        var url = BrowserHelpers.ParseAddress(pathWalker.GetTextValue(windowHandle));
 
         if (url != null)
         {

@@ -44,6 +44,6 @@ public class Brave116UrlRetreiver : IDocumentRetreiver
     /// </summary>
     private static bool testStartupInfo(string pName, int? pMajor)
     {
-        return BrowserHelpers.an(pName) && pMajor != null && pMajor >= ConstantValues.ca(11);
+        return BrowserHelpers.IsBrowserProcess(pName) && pMajor != null && pMajor >= ConstantValues.ca(11);
     }
 }

@@ -68,7 +68,7 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
     /// </summary>
     private bool testTitleDigest(IntPtr activeWindowHandle, string name)
     {
-        var prefix = BrowserHelpers.ap(activeWindowHandle);
+        var prefix = BrowserHelpers.GetTabTitle(activeWindowHandle);
         // With no prefix the title cannot be interpreted, so the window counts as not private.
         if (prefix == null) return false;
         if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) 
@@ -93,7 +93,7 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
     /// </summary>
     private static bool testStartupInfo(string pName, int? pMajor)
     {
-        if (!BrowserHelpers.an(pName))
+        if (!BrowserHelpers.IsBrowserProcess(pName))
         {
             return false;
         }

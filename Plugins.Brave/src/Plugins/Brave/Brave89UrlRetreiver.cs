@@ -55,7 +55,7 @@ public class Brave89UrlRetreiver : IDocumentRetreiver
     /// </summary>
     private static bool testStartupInfo(string pName, int? pMajor, string title)
     {
-        if (!BrowserHelpers.an(pName))
+        if (!BrowserHelpers.IsBrowserProcess(pName))
         {
             return false;
         }
@@ -101,7 +101,7 @@ public class Brave89Automation : IAutomationDocumentRetreiver
 
     public ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocumentFromProcess(IntPtr windowHandle)
     {
-        var url = BrowserHelpers.ao(pathWalker.GetTextValue(windowHandle));
+        var url = BrowserHelpers.ParseAddress(pathWalker.GetTextValue(windowHandle));
 
         if (url != null)
         {

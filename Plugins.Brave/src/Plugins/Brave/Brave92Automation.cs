@@ -43,7 +43,7 @@ public class Brave92Automation : IAutomationDocumentRetreiver
     /// </summary>
     public ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentInfo GetDocumentFromProcess(IntPtr windowHandle)
     {
-        var url = BrowserHelpers.ao(pathWalker.GetTextValue(windowHandle));
+        var url = BrowserHelpers.ParseAddress(pathWalker.GetTextValue(windowHandle));
 
         if (url != null)
         {

@@ -51,7 +51,7 @@ public class Brave92UrlRetreiver : IDocumentRetreiver
     /// </summary>
     private static bool testStartupInfo(string pName, int? pMajor, string title)
     {
-        if (!BrowserHelpers.an(pName))
+        if (!BrowserHelpers.IsBrowserProcess(pName))
         {
             return false;
         }

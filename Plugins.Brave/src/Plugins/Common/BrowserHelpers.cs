@@ -12,13 +12,13 @@ public static class BrowserHelpers
     /// <summary>
     /// Whether the process is this browser's.
     /// </summary>
-    public static bool an(string processName) => "brave".Equals(processName, StringComparison.OrdinalIgnoreCase);
+    public static bool IsBrowserProcess(string processName) => "brave".Equals(processName, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// The address that the address bar's text names, or null. A bare host, as the bar shows it,
     /// gets a scheme.
     /// </summary>
-    public static Uri ao(string addressText)
+    public static Uri ParseAddress(string addressText)
     {
         if (string.IsNullOrWhiteSpace(addressText))
         {
@@ -37,7 +37,7 @@ public static class BrowserHelpers
     /// <summary>
     /// The title of the window's tab, which the window's title starts with, or null.
     /// </summary>
-    public static string ap(IntPtr windowHandle)
+    public static string GetTabTitle(IntPtr windowHandle)
     {
         AutomationElement window = AutomationElement.FromHandle(windowHandle);
         string name = window == null ? null : FirstTab(window)?.Current.Name;
