@@ -26,44 +26,44 @@ namespace Plugins.Acrobat
 			{
 				return _cachedDocumentInfo;
 			}
-			_cachedDocumentInfo = GeDocumentInfoImp();
+			_cachedDocumentInfo = GetDocumentInfoImp();
 			_previousWindowTitle = application.WindowTitle;
 			return _cachedDocumentInfo;
 		}
 
-		private DocumentInfo GeDocumentInfoImp()
+		private DocumentInfo GetDocumentInfoImp()
 		{
-			object obj = null;
-			object obj2 = null;
-			object obj3 = null;
-			object obj4 = null;
-			object obj5 = null;
-			string text = null;
+			object application = null;
+			object avDoc = null;
+			object pdDoc = null;
+			object fileName = null;
+			object documentPath = null;
+			string path = null;
 			try
 			{
-				obj = Activator.CreateInstance(Type.GetTypeFromProgID("<application prog id>"));
-				obj2 = InvokeMethod(obj, "GetAVDoc", BindingFlags.InvokeMethod, null);
-				if (obj2 == null)
+				application = Activator.CreateInstance(Type.GetTypeFromProgID("<application prog id>"));
+				avDoc = InvokeMethod(application, "GetAVDoc", BindingFlags.InvokeMethod, null);
+				if (avDoc == null)
 				{
-					ApplicationLog.WriteInfo("Warning could not get AVDoc.", Array.Empty<object>());
+					ApplicationLog.WriteInfo("Warning could not get AVDoc.");
 					return null;
 				}
-				obj3 = InvokeMethod(obj2, "GetPDDoc", BindingFlags.InvokeMethod, null);
-				obj4 = InvokeMethod(obj3, "GetFileName", BindingFlags.InvokeMethod, null);
-				obj5 = InvokeMethod(obj4, "<document path member>", BindingFlags.GetProperty, null);
-				if (obj5 == null)
+				pdDoc = InvokeMethod(avDoc, "GetPDDoc", BindingFlags.InvokeMethod, null);
+				fileName = InvokeMethod(pdDoc, "GetFileName", BindingFlags.InvokeMethod, null);
+				documentPath = InvokeMethod(fileName, "<document path member>", BindingFlags.GetProperty, null);
+				if (documentPath == null)
 				{
 					return null;
 				}
-				text = obj5.ToString();
-				if (text.StartsWith("/"))
+				path = documentPath.ToString();
+				if (path.StartsWith("/"))
 				{
-					text = text.Substring(1, 1) + ":" + text.Substring(2);
-					text = text.Replace('/', '\\');
+					path = path.Substring(1, 1) + ":" + path.Substring(2);
+					path = path.Replace('/', '\\');
 					return new DocumentInfo
 					{
-						DocumentGroupName = Path.GetFileName(text),
-						DocumentName = text,
+						DocumentGroupName = Path.GetFileName(path),
+						DocumentName = path,
 						DocumentType = "pdf document"
 					};
 				}
@@ -74,21 +74,21 @@ namespace Plugins.Acrobat
 			}
 			finally
 			{
-				if (obj4 != null)
+				if (fileName != null)
 				{
-					Marshal.ReleaseComObject(obj4);
+					Marshal.ReleaseComObject(fileName);
 				}
-				if (obj3 != null)
+				if (pdDoc != null)
 				{
-					Marshal.ReleaseComObject(obj3);
+					Marshal.ReleaseComObject(pdDoc);
 				}
-				if (obj2 != null)
+				if (avDoc != null)
 				{
-					Marshal.ReleaseComObject(obj2);
+					Marshal.ReleaseComObject(avDoc);
 				}
-				if (obj != null)
+				if (application != null)
 				{
-					Marshal.ReleaseComObject(obj);
+					Marshal.ReleaseComObject(application);
 				}
 			}
 			return null;
