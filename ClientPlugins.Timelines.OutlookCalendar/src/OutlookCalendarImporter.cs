@@ -29,38 +29,38 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to,
             TimeSpan dayStartShift)
         {
-            object outlookA = null;
+            object outlookApplication = null;
             try
             {
                 try
                 {
                     // Attaches to a running Outlook first and starts a new instance only when none
                     // is registered; the lookup failure is logged, not rethrown.
-                    outlookA = MarshalEx.GetActiveObject("Outlook.Application");
+                    outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
                 }
                 catch (COMException e)
                 {
                     ApplicationLog.WriteError(e);
 
-                    outlookA = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                    outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
                 }
 
-                var session = outlookA.GetType()
+                var session = outlookApplication.GetType()
                     .InvokeMember(
                         "Session",
                         BindingFlags.GetProperty,
                         null,
-                        outlookA,
+                        outlookApplication,
                         Array.Empty<object>());
 
                 var newActivities = new List<Activity>();
                 var allGroups = new OutlookGroups();
-                var olNamespace = outlookA.GetType()
+                var olNamespace = outlookApplication.GetType()
                     .InvokeMember(
                         "GetNamespace",
                         BindingFlags.InvokeMethod,
                         null,
-                        outlookA,
+                        outlookApplication,
                         new object[] { "MAPI" });
 
                 try
@@ -165,11 +165,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     items.GetType().InvokeMember(
                         "IncludeRecurrences", BindingFlags.SetProperty, null, items, new object[] { true });
 
-                    var ters = items.GetType().InvokeMember(
+                    var restrictedItems = items.GetType().InvokeMember(
                         "Restrict", BindingFlags.InvokeMethod, null, items, new object[] { filterEvent });
 
-                    var appointment = ters.GetType().InvokeMember(
-                        "GetFirst", BindingFlags.InvokeMethod, null, ters, null);
+                    var appointment = restrictedItems.GetType().InvokeMember(
+                        "GetFirst", BindingFlags.InvokeMethod, null, restrictedItems, null);
 
                     // Subject groups are keyed by lower-case subject, so "Standup" and "standup"
                     // share one group, named after whichever came first. The dictionary is new for
@@ -298,11 +298,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         }
 
                         Marshal.ReleaseComObject(appointment);
-                        appointment = ters.GetType()
-                            .InvokeMember("GetNext", BindingFlags.InvokeMethod, null, ters, null);
+                        appointment = restrictedItems.GetType()
+                            .InvokeMember("GetNext", BindingFlags.InvokeMethod, null, restrictedItems, null);
                     }
 
-                    Marshal.ReleaseComObject(ters);
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendarObject);
                     Marshal.ReleaseComObject(items);
                 }
@@ -316,9 +316,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
             finally
             {
-                if (outlookA != null)
+                if (outlookApplication != null)
                 {
-                    Marshal.ReleaseComObject(outlookA);
+                    Marshal.ReleaseComObject(outlookApplication);
                 }
             }
         }
@@ -332,20 +332,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // NOTE: ids are unique for a user, so can use one id per calendar.
             // https://learn.microsoft.com/en-us/office/vba/outlook/concepts/worldwide-issues/folder-ids-and-entry-ids#unique-loca-entryids-and-folder-ids
 
-            object outlookA = null;
+            object outlookApplication = null;
 
             try
             {
                 // Always creates the application object here, unlike GetEvents, which tries to
                 // attach to a running instance first.
-                outlookA = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+                outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 
-                var session = outlookA.GetType()
+                var session = outlookApplication.GetType()
                     .InvokeMember(
                         "Session",
                         BindingFlags.GetProperty,
                         null,
-                        outlookA,
+                        outlookApplication,
                         Array.Empty<object>());
 
                 var root = session.GetType()
@@ -368,9 +368,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
             finally
             {
-                if (outlookA != null)
+                if (outlookApplication != null)
                 {
-                    Marshal.ReleaseComObject(outlookA);
+                    Marshal.ReleaseComObject(outlookApplication);
                 }
             }
         }

@@ -235,15 +235,15 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 			// Loads events for today only: the start and end are both Clock.Now().Date, with the
 			// day-start shift from the current settings. Any exception here is caught below, and
 			// the timeline is then neither added nor updated.
-			OutlookCalendarImporter.GetEvents(calendars, UseCategories, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(0).Date, _globalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+			OutlookCalendarImporter.GetEvents(calendars, UseCategories, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().Date, _globalAppSettings.GetSnapshot().GetDayStartShift());
 
 			if (State.EditedTimeline == null)
 			{
-				State.AddTimeline.Invoke(timeline);
+				State.AddTimeline(timeline);
 			}
 			else
 			{
-				State.UpdateTimeline.Invoke(timeline);
+				State.UpdateTimeline(timeline);
 			}
 
 			return true;

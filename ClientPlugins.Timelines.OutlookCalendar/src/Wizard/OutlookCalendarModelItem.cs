@@ -40,46 +40,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             }
         }
 
-        PropertyChangedEventHandler propertyChanged;
-
         /// <summary>
-        /// Invoked without a null check; relies on the constructor's no-op handler, which
+        /// Raised without a null check; relies on the constructor's no-op handler, which
         /// subscribers cannot remove.
         /// </summary>
-        protected void OnPropertyChanged(string propertyName) => propertyChanged(this, new PropertyChangedEventArgs(propertyName));
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            add
-            {
-                PropertyChangedEventHandler a, b;
-                a = propertyChanged;
-                // Retries until no other thread replaced the delegate in between, so concurrent
-                // subscriptions are not lost.
-                do
-                {
-                    b = a;
-                    a = System.Threading.Interlocked.CompareExchange(ref propertyChanged, b + value, a);
-                }
-                while (a != b);
-            }
-            remove
-            {
-                PropertyChangedEventHandler a, b;
-                a = propertyChanged;
-                do
-                {
-                    b = a;
-                    a = System.Threading.Interlocked.CompareExchange(ref propertyChanged, b - value, a);
-                }
-                while (a != b);
-            }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public OutlookCalendarModelItem()
         {
             // Starts with an empty handler so raising the event needs no subscriber.
-            propertyChanged = (_, _) => { };
+            PropertyChanged = (_, _) => { };
         }
     }
 }
