@@ -26,12 +26,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly Finkit.ManicTime.Common.Servers.Repositories.IPE _ipe;
         private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, Finkit.ManicTime.Common.Servers.Repositories.IPE iIpe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, Finkit.ManicTime.Common.Servers.Repositories.IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalendarService = office365CalenderService;
-            _ipe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

@@ -26,12 +26,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly Finkit.ManicTime.Common.Servers.Repositories.IPE _ipe;
         private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, Finkit.ManicTime.Common.Servers.Repositories.IPE iIpe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, Finkit.ManicTime.Common.Servers.Repositories.IPE ipe, Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalendarService = office365CalenderService;
-            _ipe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -48,7 +48,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     // Only the timeline keys are used; the stored timestamps are ignored, and every
                     // timeline is fetched again on each load.
-                    Dictionary<Timeline, Activity[]> timelines2Activities = timelinesWithTimestamps.Keys.ToDictionary(gg => gg, timeline =>
+                    Dictionary<Timeline, Activity[]> timelines2Activities = timelinesWithTimestamps.Keys.ToDictionary(timeline => timeline, timeline =>
                     {
                         #region query handling - creating groups
                         Field? groupByField = GetGroupByField(timeline);
@@ -64,19 +64,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         // Keeps only activities that overlap the requested window. For example, with a
                         // window of 9:00–17:00, an entry from 8:00 to 9:00 is dropped, while one from
                         // 16:30 to 18:00 is kept.
-                        Activity[] activities = _office365CalendarService.EnumerateCalendarEntries(timeline, createGroup, createActivityEntity, fromLocalTime, toLocalTime, null, Field.Any, parentGroup: null, default(DefaultNodeBehavior)).Where(a => a.StartTime < toLocalTime && a.EndTime > fromLocalTime).ToArray();
-                        return activities;
+                        return _office365CalendarService.EnumerateCalendarEntries(timeline, createGroup, createActivityEntity, fromLocalTime, toLocalTime, null, Field.Any, parentGroup: null, default(DefaultNodeBehavior)).Where(a => a.StartTime < toLocalTime && a.EndTime > fromLocalTime).ToArray();
                     });
 
                     // Every result has no folders and a null timestamp, so the next load cannot skip
                     // any timeline as unchanged.
-                    Dictionary<Timeline, DayViewLoadResult> timelines2DayViews = timelines2Activities.ToDictionary(gg => gg.Key, gg => new DayViewLoadResult(activities: gg.Value, folders: Array.Empty<Folder>(), timestamp: null));
+                    Dictionary<Timeline, DayViewLoadResult> timelines2DayViews = timelines2Activities.ToDictionary(entry => entry.Key, entry => new DayViewLoadResult(activities: entry.Value, folders: Array.Empty<Folder>(), timestamp: null));
                     onLoadComplete(timelines2DayViews, null);
                 }
                 catch (Exception ex)
                 {
                     // A failed fetch is reported for every timeline, with a null result for each.
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(gg => gg, gg => default(DayViewLoadResult)), ex);
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(timeline => timeline, timeline => default(DayViewLoadResult)), ex);
                 }
             });
         }

@@ -25,7 +25,7 @@ public static partial class ExchangeCalendarImporter
         Func<Activity> getNewActivity, 
         DateTime from,
         DateTime to, 
-        Office365CalendarService office365CalenderService, 
+        Office365CalendarService office365CalendarService, 
         Func<string, string> decryptPassword, 
         TimeSpan dayStartShift)
     {
@@ -49,9 +49,9 @@ public static partial class ExchangeCalendarImporter
         {
             // Both calls block on the task's Result, so this runs synchronously on the caller's
             // thread.
-            var calendarItems = office365CalenderService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
+            var calendarItems = office365CalendarService.GetCalendarItems(from.AddDays(-1), to.AddDays(1), timeline).Result;
                 
-            var userTimezoneInformation = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var userTimezoneInformation = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return CreateActivities(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift, userTimezoneInformation);
         }
@@ -196,10 +196,8 @@ public static partial class ExchangeCalendarImporter
             {
                 // Timed items are clipped to the range, e.g. a 07:00–10:00 meeting with from =
                 // 08:00 yields 08:00–10:00.
-                var startTime = from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
-                activity.StartTime = startTime;
-                var endTime = to < calendarItem.End.ToLocalTime() ? to : calendarItem.End.ToLocalTime();
-                activity.EndTime = endTime;
+                activity.StartTime = from > calendarItem.Start.ToLocalTime() ? from : calendarItem.Start.ToLocalTime();
+                activity.EndTime = to < calendarItem.End.ToLocalTime() ? to : calendarItem.End.ToLocalTime();
             }
 
             activities.Add(activity);

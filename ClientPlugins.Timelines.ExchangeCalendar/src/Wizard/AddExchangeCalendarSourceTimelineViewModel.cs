@@ -27,24 +27,24 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Authentication _authentication;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
             ITimelineEntityFactory timelineEntityFactory, 
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            Office365CalendarService office365CalendarService,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineFactory = timelineFactory;
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _authentication = authentication;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
             
             Name = Translation.Current["Timelines_ExchangeCalendar_Name"];
@@ -186,7 +186,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 
                 // Today's date is used for both arguments, so only a one-day range is fetched. Its
                 // result is ignored and serves only to prove that the connection works.
-                await _office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
+                await _office365CalendarService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
                 IsAuthSuccess = true;
             }
             catch (Exception ex)
