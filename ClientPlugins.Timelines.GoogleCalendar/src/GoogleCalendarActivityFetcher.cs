@@ -41,8 +41,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 // shift, so an event spanning two shifted days can appear under both.
                 var events = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
                     ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                    WindowsDayStartShiftHelper.AsStartDateTime(currentDate, (TimeSpan)dayStartShift),
-                    WindowsDayStartShiftHelper.AsEndDateTime(currentDate, (TimeSpan)dayStartShift));
+                    WindowsDayStartShiftHelper.AsStartDateTime(currentDate, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(currentDate, dayStartShift));
                 // Sorting is per day only; the outer loop already orders the days.
                 foreach (var activity in events.OrderByDescending(a => a.EndTime))
                     yield return activity;

@@ -24,35 +24,35 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
         // Blocks on the task's Result, so this runs synchronously and a failed fetch surfaces as
         // an exception here.
         return gcalService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result
-            .SelectMany(a =>
+            .SelectMany(calendar =>
             {
                 // The day-start shift is read per calendar so the range filter uses the current
                 // setting.
                 var dayStartShift = appSettings.GetSnapshot().GetDayStartShift();
                 var group = createGroup();
-                group.DisplayName = group.DisplayKey = a.Title;
-                group.Color = a.Color;
-                group.SourceId = a.Id;
+                group.DisplayName = group.DisplayKey = calendar.Title;
+                group.Color = calendar.Color;
+                group.SourceId = calendar.Id;
                 // All-day events are dropped; an event is kept if it starts before the shifted end
                 // and ends at or after the shifted start.
-                return a.CalendarEvents
-                    .Where(v => !v.IsAllDay
-                                && v.StartTime.DateTime < to.AsStartDate(dayStartShift)
-                                && v.EndTime.DateTime >= from.AsStartDate(dayStartShift))
-                    .Select(v =>
+                return calendar.CalendarEvents
+                    .Where(calendarEvent => !calendarEvent.IsAllDay
+                                && calendarEvent.StartTime.DateTime < to.AsStartDate(dayStartShift)
+                                && calendarEvent.EndTime.DateTime >= from.AsStartDate(dayStartShift))
+                    .Select(calendarEvent =>
                     {
                         var result = createActivity();
                         // Prefixing the group id keeps source ids distinct when calendars share
                         // event ids.
-                        result.SourceId = $"{group.GroupId}_{v.Id}";
-                        result.DisplayName = $"{v.Summary}{(string.IsNullOrEmpty(v.Location) ? "" : $" ({v.Location})")}";
+                        result.SourceId = $"{group.GroupId}_{calendarEvent.Id}";
+                        result.DisplayName = $"{calendarEvent.Summary}{(string.IsNullOrEmpty(calendarEvent.Location) ? "" : $" ({calendarEvent.Location})")}";
 
-                        if (!v.IsAllDay)
+                        if (!calendarEvent.IsAllDay)
                         {
                             // Clips the event to the requested range: an event 08:00–18:00 with
                             // from 09:00 and to 17:00 becomes 09:00–17:00.
-                            result.StartTime = new DateTimeOffset(from > v.StartTime.DateTime ? from : v.StartTime.DateTime);
-                            result.EndTime = new DateTimeOffset(to < v.EndTime.DateTime ? to : v.EndTime.DateTime);
+                            result.StartTime = new DateTimeOffset(from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime);
+                            result.EndTime = new DateTimeOffset(to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime);
                         }
                         else
                         {
@@ -61,9 +61,8 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
                             result.IsActive = false;
                         }
 
-                        var description = v.Description;
-                        result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(description);
-                        result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(description);
+                        result.DetailsDescription = result.DisplayName.GetPluginDetailsDescription(calendarEvent.Description);
+                        result.TooltipDescription = result.DisplayName.GetPluginTooltipDescription(calendarEvent.Description);
                         result.Group = group;
 
                         return result;

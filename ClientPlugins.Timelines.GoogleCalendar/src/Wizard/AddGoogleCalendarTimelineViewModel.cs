@@ -246,9 +246,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         public override async Task<bool> CanMoveToNextPage()
         {
-            var result = await Task.Factory.StartNew(CanMoveToNextActionInternal);
-
-            return result;
+            return await Task.Factory.StartNew(CanMoveToNextActionInternal);
         }
 
         private async Task<bool> AuthorizeOnLocalThreadAsync(CancellationToken cancellationToken)
