@@ -96,7 +96,7 @@ namespace Plugins.CustomTitle
                 // Subdirectories share the filter, so only the exact path counts; the null check
                 // drops events arriving after Stop.
                 if (watcher != null && string.Compare(e.FullPath, path, StringComparison.Ordinal) == 0)
-                    RememberLastWatchTime();
+                    RaiseChanged();
             }
         }
 
@@ -109,10 +109,10 @@ namespace Plugins.CustomTitle
                 (string.Compare(e.FullPath, dirPath, StringComparison.Ordinal) == 0 &&
                             File.Exists(Path.Combine(e.FullPath, fileName))) ||
                 (string.Compare(e.OldFullPath, path, StringComparison.Ordinal) == 0))
-                RememberLastWatchTime();
+                RaiseChanged();
         }
 
-        private void RememberLastWatchTime()
+        private void RaiseChanged()
         {
             Changed(this, EventArgs.Empty);
         }

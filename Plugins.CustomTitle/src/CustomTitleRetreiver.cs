@@ -128,7 +128,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                          string.Equals(application.ProcessName, x.ProcessName,
                              StringComparison.CurrentCultureIgnoreCase)))
             {
-                string documnetGroup = "";
+                string documentGroup = "";
                 string documentName = "";
 
                 // With a replacement, every match in the title is replaced and the whole rewritten
@@ -136,7 +136,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                 if (rule.TitleReplacement != null)
                 {
                     if (!TryMatchRule(application.WindowTitle, rule.TitlePattern, rule.TitleReplacement,
-                            out documnetGroup))
+                            out documentGroup))
                     {
                         continue;
                     }
@@ -150,8 +150,8 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                         // example, with "(a)?(b)" on "b", the group is "b".
                         for (int i = 1; i < groupMatch.Groups.Count; i++)
                         {
-                            documnetGroup = groupMatch.Groups[i].ToString().Trim();
-                            if (!string.IsNullOrEmpty(documnetGroup))
+                            documentGroup = groupMatch.Groups[i].ToString().Trim();
+                            if (!string.IsNullOrEmpty(documentGroup))
                             {
                                 break;
                             }
@@ -162,7 +162,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                 // With no document pattern, the document name falls back to the group.
                 if (rule.DocumentPattern == null)
                 {
-                    documentName = documnetGroup;
+                    documentName = documentGroup;
                 }
                 else if (rule.DocumentReplacement != null)
                 {
@@ -192,7 +192,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
                 // A rule only produces a document when it yields a non-empty group. The document
                 // name may still be empty.
-                if (string.IsNullOrEmpty(documnetGroup))
+                if (string.IsNullOrEmpty(documentGroup))
                 {
                     continue;
                 }
@@ -200,11 +200,11 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                 if (jumpListRecentFileRetriever.IsEnabled)
                 {
                     (string recentFilePath, bool cacheable) = jumpListRecentFileRetriever.GetRecentFilePathDocument(
-                        documnetGroup, application.ProcessId.Value);
+                        documentGroup, application.ProcessId.Value);
 
                     DocumentInfo result = new()
                     {
-                        DocumentGroupName = documnetGroup,
+                        DocumentGroupName = documentGroup,
                         DocumentName = recentFilePath ?? documentName,
                         DocumentType = "Plugins.CustomTitle"
                     };
@@ -225,7 +225,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
                 {
                     DocumentInfo result = new()
                     {
-                        DocumentGroupName = documnetGroup,
+                        DocumentGroupName = documentGroup,
                         DocumentName = documentName,
                         DocumentType = "Plugins.CustomTitle"
                     };
