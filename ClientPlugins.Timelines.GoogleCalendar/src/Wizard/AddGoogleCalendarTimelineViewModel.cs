@@ -147,17 +147,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current[Resources.DEFAULT_TIMELINE_NAME]
                     : State.EditedTimeline.DisplayName;
 
-                // A failure to list the calendars is reported as the Error and leaves an empty list
-                // where there was none.
-                try
-                {
-                    await LoadCalendarList();
-                }
-                catch (Exception ex)
-                {
-                    CalendarList ??= Array.Empty<GoogleCalendarListItem>();
-                    Error = ex;
-                }
+                await LoadCalendarListOrReportError();
             }
 
             // Signing in is only offered for a new timeline; an edited timeline keeps the key and
@@ -199,8 +189,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 _globalCancellationTokenSource = null;
             }
 
-            // The calendar list is loaded even after a failed or cancelled sign-in, and its own
-            // failure is reported as the Error and leaves an empty list where there was none.
+            // The calendar list is loaded even after a failed or cancelled sign-in.
+            await LoadCalendarListOrReportError();
+
+            OnPropertyChanged(nameof(CanMoveToNextPage));
+            ConnectionStatusVisible = true;
+        }
+
+        /// <summary>
+        /// A failure to list the calendars is reported as the Error and leaves an empty list where
+        /// there was none.
+        /// </summary>
+        private async Task LoadCalendarListOrReportError()
+        {
             try
             {
                 await LoadCalendarList();
@@ -210,9 +211,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 CalendarList ??= Array.Empty<GoogleCalendarListItem>();
                 Error = ex;
             }
-
-            OnPropertyChanged(nameof(CanMoveToNextPage));
-            ConnectionStatusVisible = true;
         }
 
         private async Task LoadCalendarList()
